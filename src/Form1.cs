@@ -161,7 +161,7 @@ namespace WMAIOMAPIrawTest
     MAPI mapi;
     IMAPIMsgStore[] stores;
 
-    private void menuItemSelect_Click(object sender, EventArgs e)
+    private void menuItemSelect_Click(object source, EventArgs e)
     {
       if (treeViewMain.Visible)
       {

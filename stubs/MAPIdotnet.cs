@@ -1,0 +1,77 @@
+// Stand-in for the MAPIdotnet library over a phone's message store: the types and members that
+// Form1 uses, over a folder tree on disk (see Store.cs).
+using System;
+
+namespace MAPIdotnet
+{
+  [Flags]
+  public enum EMessageProperties
+  {
+    FullDisplayName = 1,
+    Subject = 2,
+    LocalDeliveryTime = 4
+  }
+
+  public enum TableSortOrder
+  {
+    Asc,
+    Desc
+  }
+
+  public enum EEventMask
+  {
+  }
+
+  public enum EMessageFlags
+  {
+  }
+
+  public delegate void MessageEventHandler(IMAPIMessageID newMessageID, IMAPIMessageID oldMessageID, EEventMask messageFlags);
+  public delegate void NewMessageEventHandler(IMAPIMessageID newMessageID, EMessageFlags flags);
+  public delegate void FolderEventHandler(IMAPIFolderID newFolderID, IMAPIFolderID oldFolderID, EEventMask flags);
+
+  public interface IMAPIMsgStore
+  {
+    IMAPIFolderID RootFolder { get; }
+    event MessageEventHandler MessageEvent;
+    event NewMessageEventHandler NewMessage;
+    event FolderEventHandler FolderEvent;
+  }
+
+  public interface IMAPIFolderID
+  {
+    IMAPIFolder OpenFolder();
+  }
+
+  public interface IMAPIFolder
+  {
+    string DisplayName { get; }
+    int NumSubFolders { get; }
+    int NumSubItems { get; }
+    IMAPIFolderID[] GetSubFolders(int count);
+    void SortMessagesByDeliveryTime(TableSortOrder order);
+    IMAPIMessage[] GetNextMessages(int count);
+  }
+
+  public interface IMAPIMessageID
+  {
+    IMAPIMessage OpenMessage();
+    IMAPIFolderID ParentFolder { get; }
+  }
+
+  public interface IMAPIMessage
+  {
+    void PopulateProperties(EMessageProperties properties);
+    IMAPIContact Sender { get; }
+    string Subject { get; }
+    DateTime LocalDeliveryTime { get; }
+    IMAPIContact[] Recipients { get; }
+  }
+
+  public interface IMAPIContact
+  {
+    string Name { get; }
+    string FullAddress { get; }
+    Microsoft.WindowsMobile.PocketOutlook.Recipient AsPOOM();
+  }
+}
