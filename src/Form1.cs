@@ -105,6 +105,9 @@ namespace WMAIOMAPIrawTest
         treeViewMain.Nodes.Add(storeNode);
         PopulateFolders(store.RootFolder.OpenFolder(), storeNode);
 
+        store.MessageEvent -= store_MessageEvent;
+        store.NewMessage -= store_NewMessage;
+        store.FolderEvent -= store_FolderEvent;
         store.MessageEvent += new MessageEventHandler(store_MessageEvent);
         store.NewMessage += new NewMessageEventHandler(store_NewMessage);
         store.FolderEvent += new FolderEventHandler(store_FolderEvent);

@@ -18,12 +18,17 @@ namespace MAPIdotnet
     Desc
   }
 
+  [Flags]
   public enum EEventMask
   {
+    ObjectCreated = 1,
+    ObjectModified = 2,
+    ObjectMoved = 4
   }
 
   public enum EMessageFlags
   {
+    Unread
   }
 
   public delegate void MessageEventHandler(IMAPIMessageID newMessageID, IMAPIMessageID oldMessageID, EEventMask messageFlags);

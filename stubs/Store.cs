@@ -1,23 +1,27 @@
 // Stand-in for the phone's message store: the folder named by MAPI_STORES holds one folder per
 // store; a store's folder is its root folder, its subfolders are the folders, and each file in a
-// folder is one message in text lines "From: ", "To: ", "Subject: " and "Date: ".
+// folder is one message in text lines "From: ", "To: ", "Subject: " and "Date: ". Each store polls
+// its tree and raises its events on the thread that created MAPI, as the phone's store notifies.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 
 namespace MAPIdotnet
 {
   public class MAPI
   {
+    readonly SynchronizationContext context = SynchronizationContext.Current ?? new SynchronizationContext();
+
     public IMAPIMsgStore[] MessageStores
     {
       get
       {
         string[] paths = Directory.GetDirectories(Environment.GetEnvironmentVariable("MAPI_STORES"));
         Array.Sort(paths, StringComparer.Ordinal);
-        return paths.Select(path => (IMAPIMsgStore)new Store(path)).ToArray();
+        return paths.Select(path => (IMAPIMsgStore)new Store(path, context)).ToArray();
       }
     }
   }
@@ -25,10 +29,77 @@ namespace MAPIdotnet
   class Store : IMAPIMsgStore
   {
     readonly string path;
+    readonly SynchronizationContext context;
+    readonly Timer timer;
+    Dictionary<string, DateTime> entries;
 
-    public Store(string path)
+    public Store(string path, SynchronizationContext context)
     {
       this.path = path;
+      this.context = context;
+      entries = Entries();
+      timer = new Timer(Poll, null, 500, 500);
+    }
+
+    /// <summary>
+    /// The store's folders, with DateTime.MinValue, and its messages, with their write times.
+    /// </summary>
+    Dictionary<string, DateTime> Entries()
+    {
+      Dictionary<string, DateTime> now = new Dictionary<string, DateTime>();
+      now[path] = DateTime.MinValue;
+      foreach (string dir in Directory.GetDirectories(path, "*", SearchOption.AllDirectories))
+        now[dir] = DateTime.MinValue;
+      foreach (string file in Directory.GetFiles(path, "*", SearchOption.AllDirectories))
+        if (!Path.GetFileName(file).StartsWith("."))
+          now[file] = File.GetLastWriteTimeUtc(file);
+      return now;
+    }
+
+    /// <summary>
+    /// Raises one event for each message or folder that changed since the last poll; what came
+    /// with a new or renamed folder is part of that folder's event.
+    /// </summary>
+    void Poll(object state)
+    {
+      lock (timer)
+      {
+        Dictionary<string, DateTime> old = entries;
+        try
+        {
+          entries = Entries();
+        }
+        catch (IOException)
+        {
+          return;
+        }
+        foreach (KeyValuePair<string, DateTime> entry in entries)
+        {
+          DateTime before;
+          string parent = Path.GetDirectoryName(entry.Key);
+          if (old.TryGetValue(entry.Key, out before))
+          {
+            if (before != entry.Value)
+              Raise(() => MessageEvent?.Invoke(new Message(entry.Key), null, EEventMask.ObjectModified));
+          }
+          else if (!old.ContainsKey(parent))
+            continue;
+          else if (entry.Value != DateTime.MinValue)
+            Raise(() => NewMessage?.Invoke(new Message(entry.Key), EMessageFlags.Unread));
+          else
+          {
+            string renamed = old.Keys.FirstOrDefault(dir => old[dir] == DateTime.MinValue && !entries.ContainsKey(dir)
+              && Path.GetDirectoryName(dir) == parent);
+            Raise(() => FolderEvent?.Invoke(new Folder(entry.Key), renamed == null ? null : new Folder(renamed),
+              renamed == null ? EEventMask.ObjectCreated : EEventMask.ObjectMoved));
+          }
+        }
+      }
+    }
+
+    void Raise(Action handlers)
+    {
+      context.Post(state => handlers(), null);
     }
 
     public IMAPIFolderID RootFolder
@@ -58,7 +129,6 @@ namespace MAPIdotnet
     public Folder(string path)
     {
       this.path = path;
-      table = Sorted(Directory.GetFiles(path)).Select(file => new Message(file)).ToList();
     }
 
     static string[] Sorted(string[] paths)
@@ -69,7 +139,9 @@ namespace MAPIdotnet
 
     public IMAPIFolder OpenFolder()
     {
-      return new Folder(path);
+      Folder folder = new Folder(path);
+      folder.table = Sorted(Directory.GetFiles(path)).Select(file => new Message(file)).ToList();
+      return folder;
     }
 
     public string DisplayName

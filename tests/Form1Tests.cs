@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using WMAIOMAPIrawTest;
 using Xunit;
@@ -117,6 +119,44 @@ namespace Tests
       {
         Console.SetOut(console);
       }
+    }
+
+    [Fact]
+    public void EachStoreChangeShowsOneBoxAfterATripToAFolder()
+    {
+      Folders.SelectedNode = Folders.Nodes[1].Nodes[0];
+      Menu.PerformClick();
+      Menu.PerformClick();
+      List<string> boxes = new List<string>();
+      List<Form> seen = new List<Form> { form };
+      System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 50 };
+      closer.Tick += delegate
+      {
+        // Only the box shown last can close; a box shown over another keeps that one open.
+        Form box = Application.OpenForms[Application.OpenForms.Count - 1];
+        if (box == form)
+          return;
+        if (!seen.Contains(box))
+        {
+          seen.Add(box);
+          // Mono's message box keeps its text in this field.
+          boxes.Add(box.Text + " | " + box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box));
+        }
+        box.Close();
+      };
+      closer.Start();
+      Write("SMS/Inbox/d.txt", "From: Dan <+1888>", "Subject: Later", "Date: 2026-11-04 08:00");
+      Write("SMS/Inbox/a.txt", "From: Anna <+1555>", "Subject: Edited", "Date: 2026-11-01 08:00");
+      Directory.CreateDirectory(Path.Combine(stores, "Mail/Archive"));
+      for (int i = 0; i < 100; i++)
+      {
+        Application.DoEvents();
+        Thread.Sleep(20);
+      }
+      closer.Dispose();
+      boxes.Sort(StringComparer.Ordinal);
+      Assert.Equal(new[] { "Folder event: ObjectCreated | Archive", "Message event: ObjectModified | Edited at "
+        + new DateTime(2026, 11, 1, 8, 0, 0) + ", in Inbox", "New message: Unread | Later, from Dan" }, boxes);
     }
   }
 }
