@@ -209,6 +209,8 @@ namespace MAPIdotnet
 
     public void PopulateProperties(EMessageProperties properties)
     {
+      if (headers != null)
+        return;
       headers = new Dictionary<string, string>();
       foreach (string line in File.ReadAllLines(path))
       {
@@ -220,8 +222,7 @@ namespace MAPIdotnet
 
     string Header(string name)
     {
-      if (headers == null)
-        PopulateProperties(EMessageProperties.FullDisplayName | EMessageProperties.Subject | EMessageProperties.LocalDeliveryTime);
+      PopulateProperties(EMessageProperties.FullDisplayName | EMessageProperties.Subject | EMessageProperties.LocalDeliveryTime);
       string value;
       return headers.TryGetValue(name, out value) ? value : null;
     }
