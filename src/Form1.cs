@@ -143,7 +143,7 @@ namespace WMAIOMAPIrawTest
       MessageBox.Show(folder.DisplayName, "Folder event: "+flags.ToString());
     }
 
-    void store_MessageEvent(IMAPIMessageID newMessageID, IMAPIMessageID oldMessageID, MAPIdotnet.EEventMask messageFlags)
+    void store_MessageEvent(IMAPIMessageID newMessageID, IMAPIMessageID oldMessageID, EEventMask messageFlags)
     {
       IMAPIMessage message = newMessageID.OpenMessage();
       string text = message.Subject + " at " + message.LocalDeliveryTime.ToString();
