@@ -255,7 +255,7 @@ namespace WMAIOMAPIrawTest
         menuItemSelect.Text = "Folders";
         treeViewMessages.Focus();
       }
-      else // go up one level any etc
+      else // go back up to the folder tree
       {
         // Only sender and recipient nodes carry a contact Tag; the date node holds a DateTime and
         // the message node a message, so those open no compose form.
